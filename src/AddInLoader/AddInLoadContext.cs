@@ -482,7 +482,7 @@ namespace AddInLoader
             {
                 switch (dependency.ContextDependencyType)
                 {
-                    case ContextDependencyType.DependsOnDefaultContext:
+                    case ContextDependencyType.DependsOnContextName:
                         {
                             if (dependency.Identifier.Equals(AssemblyLoadContext.Default.Name, StringComparison.OrdinalIgnoreCase))
                                 return DefaultContextSettings;

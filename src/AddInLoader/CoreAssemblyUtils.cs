@@ -46,9 +46,6 @@ internal static class CoreAssemblyUtils
             @"Addins\ConnectedDesktop\Autodesk.DesktopConnector.API.dll"
         ];
 
-    private static readonly ImmutableDictionary<string, string> CoreAssembliesMap =
-        BuildCoreAssembliesMap().ToImmutableDictionary();
-
     // Core assemblies used for product localization
     private static readonly ImmutableHashSet<string> RevitAdditionsCoreAssemblies =
         [
@@ -312,6 +309,9 @@ internal static class CoreAssemblyUtils
             "UIFrameworkServices.dll",
             "UtilityAPI.dll"
         ];
+
+    private static readonly ImmutableDictionary<string, string> CoreAssembliesMap =
+        BuildCoreAssembliesMap().ToImmutableDictionary();
 
     internal static bool IsCoreAssembly(string assemblyName)
     {
