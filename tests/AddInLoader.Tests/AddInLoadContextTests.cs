@@ -144,10 +144,13 @@ namespace AddInLoader.Tests
         {
             var folder = NewFolder();
             var nativeName = UniqueName("Native");
+            var dottedName = UniqueName("Vendor.Native");
             File.Copy(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "libSystem.Native.so"), Path.Combine(folder, nativeName + ".dll"));
+            File.Copy(Path.Combine(folder, nativeName + ".dll"), Path.Combine(folder, dottedName + ".dll"));
             var addIn = LoadAddIn(new ContextSettings(UniqueName("Native")), folder);
 
             Assert.NotEqual(IntPtr.Zero, NativeLibrary.Load(nativeName, addIn, null));
+            Assert.NotEqual(IntPtr.Zero, NativeLibrary.Load(dottedName, addIn, null));
             Assert.Throws<DllNotFoundException>(() => NativeLibrary.Load(UniqueName("Missing"), addIn, null));
         }
 

@@ -342,8 +342,9 @@ namespace AddInLoader.Settings
                 if (!string.IsNullOrEmpty(folderPath) && Path.Exists(folderPath))
                     return Path.GetFullPath(folderPath);
 
-                // If not found, check public assemblies
-                AssemblyName assemblyName = new AssemblyName(Path.GetFileNameWithoutExtension(unmanagedDllName));
+                // If not found, check public assemblies; only '.dll' is stripped, as in 'Vendor.Native' the dot is part of the name
+                string unmanagedFileName = Path.GetFileName(unmanagedDllName);
+                AssemblyName assemblyName = new AssemblyName(unmanagedFileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? Path.GetFileNameWithoutExtension(unmanagedFileName) : unmanagedFileName);
                 folderPath = FindPublicAssemblyPath(assemblyName);
                 
                 if (!string.IsNullOrEmpty(folderPath) && Path.Exists(folderPath))
