@@ -106,9 +106,9 @@ namespace AddInLoader
 
             // if not, across all add-ins
             // at the moment we are not checking if host has other versions of the asked assemblies, so adding this resolution is dangerous
-            var allContextsSettings = AssemblyLoadContext.All.OfType<AddInLoadContext>();
+            var addInContexts = AssemblyLoadContext.All.OfType<AddInLoadContext>();
 
-            foreach (var context in allContextsSettings)
+            foreach (var context in addInContexts)
             {
                 var assembly = ResolvePublicAssemblyFromContext(context.ContextSettings, assemblyName);
                 if (assembly != null)
@@ -230,8 +230,8 @@ namespace AddInLoader
             if (assemblyName == null)
                 return [];
 
-            return AssemblyLoadContext.All.Select(context => new { context, assembly = FindAssemblyInContext(assemblyName, context, false) })
-                .Where(c => c.assembly != null).Select(c => c.assembly);
+            return AssemblyLoadContext.All.Select(context => FindAssemblyInContext(assemblyName, context, false))
+                .Where(assembly => assembly != null);
         }
         private static Assembly ResolveCoreAssembly(AssemblyName assemblyName)
         {
@@ -464,8 +464,7 @@ namespace AddInLoader
                     return null;
                 }
 
-                var resolvedAssembly = LoadAssembly(dependentContext, dependentAssemblyPath, assemblyName.FullName);
-                return resolvedAssembly;
+                return LoadAssembly(dependentContext, dependentAssemblyPath, assemblyName.FullName);
             }
             catch (Exception ex)
             {
@@ -492,13 +491,11 @@ namespace AddInLoader
                         }
                     case ContextDependencyType.DependsOnClientId:
                         {
-                            var success = Guid.TryParse(dependency.Identifier, out Guid addInId);
-                            if (!success)
+                            if (!Guid.TryParse(dependency.Identifier, out Guid addInId))
                                 return null;
 
                             // check if the client id is registered in any of the context
-                            var dependentContextsSettings = GetAddInsContextSettings(addInId);
-                            return dependentContextsSettings;
+                            return GetAddInsContextSettings(addInId);
                         }
                     default:
                         return null;
