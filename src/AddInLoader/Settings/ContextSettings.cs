@@ -293,27 +293,27 @@ namespace AddInLoader.Settings
             if (assemblyName == null) return null;
 
             // Try public assemblies first
-            string publicAssemblyPath = FindPublicAssemblyPath(assemblyName);
-            if (!string.IsNullOrEmpty(publicAssemblyPath))
-                return Path.GetFullPath(publicAssemblyPath);
+            string assemblyPath = FindPublicAssemblyPath(assemblyName);
+            if (!string.IsNullOrEmpty(assemblyPath))
+                return Path.GetFullPath(assemblyPath);
 
             // Try add-in folders
-            publicAssemblyPath = ((from folder in m_addInFolders
+            assemblyPath = (from folder in m_addInFolders
                                     let res = assemblyName.FindMatchingAssemblyInFolder(folder, false)
                                     where !string.IsNullOrEmpty(res)
-                                    select res)).FirstOrDefault();
+                                    select res).FirstOrDefault();
             
-            if (!string.IsNullOrEmpty(publicAssemblyPath))
-                return Path.GetFullPath(publicAssemblyPath);
+            if (!string.IsNullOrEmpty(assemblyPath))
+                return Path.GetFullPath(assemblyPath);
 
             // Try resolvers
-            publicAssemblyPath = ((from resolver in m_resolvers.Values
+            assemblyPath = (from resolver in m_resolvers.Values
                                     let res = resolver.ResolveAssemblyToPath(assemblyName)
                                     where !string.IsNullOrEmpty(res)
-                                    select res)).FirstOrDefault();
+                                    select res).FirstOrDefault();
             
-            if (!string.IsNullOrEmpty(publicAssemblyPath))
-                return Path.GetFullPath(publicAssemblyPath);
+            if (!string.IsNullOrEmpty(assemblyPath))
+                return Path.GetFullPath(assemblyPath);
 
             return null;
         }
@@ -334,30 +334,30 @@ namespace AddInLoader.Settings
             try
             {
                 // First, check the resolvers
-                string folderPath = (from resolver in m_resolvers.Values
+                string unmanagedAssemblyPath = (from resolver in m_resolvers.Values
                                     let res = resolver.ResolveUnmanagedDllToPath(unmanagedDllName)
                                     where !string.IsNullOrEmpty(res)
                                     select res).FirstOrDefault();
 
-                if (!string.IsNullOrEmpty(folderPath) && Path.Exists(folderPath))
-                    return Path.GetFullPath(folderPath);
+                if (!string.IsNullOrEmpty(unmanagedAssemblyPath) && Path.Exists(unmanagedAssemblyPath))
+                    return Path.GetFullPath(unmanagedAssemblyPath);
 
                 // If not found, check public assemblies; only '.dll' is stripped, as in 'Vendor.Native' the dot is part of the name
                 string unmanagedFileName = Path.GetFileName(unmanagedDllName);
                 AssemblyName assemblyName = new AssemblyName(unmanagedFileName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? Path.GetFileNameWithoutExtension(unmanagedFileName) : unmanagedFileName);
-                folderPath = FindPublicAssemblyPath(assemblyName);
+                unmanagedAssemblyPath = FindPublicAssemblyPath(assemblyName);
                 
-                if (!string.IsNullOrEmpty(folderPath) && Path.Exists(folderPath))
-                    return Path.GetFullPath(folderPath);
+                if (!string.IsNullOrEmpty(unmanagedAssemblyPath) && Path.Exists(unmanagedAssemblyPath))
+                    return Path.GetFullPath(unmanagedAssemblyPath);
 
                 // If still not found, check add-in folders
-                folderPath = ((from folder in m_addInFolders
+                unmanagedAssemblyPath = (from folder in m_addInFolders
                                 let res = Path.Combine(folder, assemblyName.GetAssemblyNameWithExtension())
                                 where Path.Exists(res)
-                                select res)).FirstOrDefault();
+                                select res).FirstOrDefault();
 
-                if (!string.IsNullOrEmpty(folderPath) && Path.Exists(folderPath))
-                    return Path.GetFullPath(folderPath);
+                if (!string.IsNullOrEmpty(unmanagedAssemblyPath) && Path.Exists(unmanagedAssemblyPath))
+                    return Path.GetFullPath(unmanagedAssemblyPath);
             }
             catch (Exception e)
             {
