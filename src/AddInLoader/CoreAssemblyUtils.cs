@@ -353,7 +353,7 @@ internal static class CoreAssemblyUtils
 
         coreAssembliesMap ??= new(StringComparer.OrdinalIgnoreCase);
 
-        foreach (string value in coreAssemblies!)
+        foreach (string value in coreAssemblies)
         {
             if (string.IsNullOrWhiteSpace(value))
                 continue;
@@ -373,7 +373,7 @@ internal static class CoreAssemblyUtils
             if (string.IsNullOrWhiteSpace(fullPath))
                 continue;
 
-            coreAssembliesMap.TryAdd(key, fullPath!);
+            coreAssembliesMap.TryAdd(key, fullPath);
         }
     }
     private static string? ResolveCoreAssemblyFullPath(string dllPath)
